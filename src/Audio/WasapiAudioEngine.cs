@@ -8,6 +8,7 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Talvotia.Core.Audio.Models;
 using Talvotia.Core.Devices;
+using CaptureState = NAudio.CoreAudioApi.CaptureState;
 
 namespace Talvotia.Core.Audio;
 
@@ -444,7 +445,7 @@ public sealed class WasapiAudioEngine : IAudioEngine
         return new EngineDiagnostics
         {
             State = _state,
-            CaptureState = _capture?.CaptureState == CaptureState.Capturing ? Models.CaptureState.Active : Models.CaptureState.Idle,
+            CaptureState = _capture?.CaptureState == CaptureState.Capturing ? Models.CaptureState.Capturing : Models.CaptureState.Stopped,
             CaptureFormat = _captureFormat,
             CaptureDeviceId = _captureDeviceEndpointId,
             CaptureDeviceName = _captureDeviceEndpointId == null ? null : _deviceManager.GetDevice(_captureDeviceEndpointId)?.Name ?? "Default",

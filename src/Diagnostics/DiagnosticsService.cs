@@ -72,9 +72,8 @@ public sealed class DiagnosticsService
         var engineDiag = _audioEngine.GetDiagnostics();
         sb.AppendLine("── AUDIO ENGINE ──");
         sb.AppendLine($"State: {engineDiag.State}");
-        // The "hh" specifier prints only the hours part of the TimeSpan, so whole days are
-        // dropped: an uptime of 26 hours shows as 02:00:00.
-        sb.AppendLine($"Uptime: {engineDiag.Uptime:hh\\:mm\\:ss}");
+        // Whole hours are printed in full, so an uptime of 26 hours shows as 26:00:00.
+        sb.AppendLine($"Uptime: {(int)engineDiag.Uptime.TotalHours:00}:{engineDiag.Uptime:mm\\:ss}");
         sb.AppendLine();
 
         // Capture

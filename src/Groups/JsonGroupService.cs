@@ -4,20 +4,6 @@ using Microsoft.Extensions.Logging;
 namespace Talvotia.Core.Groups;
 
 /// <summary>
-/// Service for managing and persisting listening groups.
-/// </summary>
-public interface IGroupService
-{
-    IReadOnlyList<ListeningGroup> Groups { get; }
-    Task LoadAsync();
-    Task SaveAsync();
-    Task<ListeningGroup> CreateGroupAsync(string name, List<SavedDevice> devices, float masterVolume = 1.0f);
-    Task UpdateGroupAsync(ListeningGroup group);
-    Task DeleteGroupAsync(string groupId);
-    ListeningGroup? GetGroup(string groupId);
-}
-
-/// <summary>
 /// JSON-based implementation of group persistence.
 /// </summary>
 public sealed class JsonGroupService : IGroupService
