@@ -268,7 +268,7 @@ public class AudioRenderClient : IDisposable
     }
 }
 
-public class AudioCaptureClient : IDisposable
+public class AudioCaptureClient
 {
     private readonly AudioClient _client;
 
@@ -280,16 +280,12 @@ public class AudioCaptureClient : IDisposable
         => _client.GetCaptureBuffer(out numFramesToRead, out bufferFlags, out devicePosition, out qpcPosition);
 
     public void ReleaseBuffer(int numFramesRead) => _client.ReleaseCaptureBuffer(numFramesRead);
-
-    public void Dispose()
-    {
-    }
 }
 
 /// <summary>
 /// The stream's position in frames (Frequency is the sample rate) while it runs.
 /// </summary>
-public class AudioClockClient : IDisposable
+public class AudioClockClient
 {
     private readonly AudioClient _client;
 
@@ -298,8 +294,4 @@ public class AudioClockClient : IDisposable
     public ulong Frequency => (ulong)_client.MixFormat.SampleRate;
 
     public bool GetPosition(out ulong position, out ulong qpcPosition) => _client.GetPosition(out position, out qpcPosition);
-
-    public void Dispose()
-    {
-    }
 }

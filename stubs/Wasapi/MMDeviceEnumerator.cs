@@ -48,8 +48,6 @@ public class MMDeviceCollection : IEnumerable<MMDevice>
 
     internal MMDeviceCollection(IReadOnlyList<MMDevice> devices) => _devices = devices;
 
-    public int Count => _devices.Count;
-    public MMDevice this[int index] => _devices[index];
     public IEnumerator<MMDevice> GetEnumerator() => _devices.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -61,7 +59,6 @@ public class MMDevice : IDisposable
     internal StandInEndpoint Endpoint { get; }
     public string ID => Endpoint.Id;
     public string FriendlyName => Endpoint.Name;
-    public DataFlow DataFlow => DataFlow.Render;
     public DeviceState State => Endpoint.State;
 
     /// <summary>
@@ -84,7 +81,7 @@ public class MMDevice : IDisposable
 /// <summary>
 /// The endpoint's own volume and mute, kept for the whole process.
 /// </summary>
-public class AudioEndpointVolume : IDisposable
+public class AudioEndpointVolume
 {
     private readonly StandInEndpoint _endpoint;
 
@@ -100,9 +97,5 @@ public class AudioEndpointVolume : IDisposable
     {
         get => _endpoint.Mute;
         set => _endpoint.Mute = value;
-    }
-
-    public void Dispose()
-    {
     }
 }

@@ -14,30 +14,29 @@ namespace Talvotia.Core.Tests;
 /// </summary>
 public sealed class AudioEngineTests : IDisposable
 {
-    private readonly TestProfile _profile;
-    private readonly WasapiDeviceManager _devices;
-    private readonly WasapiAudioEngine _engine;
+    private TestProfile? _profile;
+    private WasapiDeviceManager? _devices;
+    private WasapiAudioEngine? _engine;
 
-    public AudioEngineTests() : this(null) { }
-
-    private AudioEngineTests(object? headphones)
+    private WasapiAudioEngine Start(object? headphones = null)
     {
         _profile = WithOutputs(headphones);
         _devices = new WasapiDeviceManager(NullLogger<WasapiDeviceManager>.Instance);
-        _engine = new WasapiAudioEngine(NullLogger<WasapiAudioEngine>.Instance, _devices);
+        return _engine = new WasapiAudioEngine(NullLogger<WasapiAudioEngine>.Instance, _devices);
     }
 
     [Fact]
     public async Task Shares_the_captured_tone_to_each_output_at_its_rate_and_volume()
     {
-        Assert.True(await _engine.StartCaptureAsync());
-        Assert.True(await _engine.AddOutputAsync(Mono, 0.5f));
-        Assert.True(await _engine.AddOutputAsync(Headphones, 1.0f));
+        var engine = Start();
+        Assert.True(await engine.StartCaptureAsync());
+        Assert.True(await engine.AddOutputAsync(Mono, 0.5f));
+        Assert.True(await engine.AddOutputAsync(Headphones, 1.0f));
         await Task.Delay(1200);
-        await _engine.StopAsync();
+        await engine.StopAsync();
 
-        var (mono, monoRate) = _profile.ReadWav(Mono);
-        var (stereo, stereoRate) = _profile.ReadWav(Headphones);
+        var (mono, monoRate) = _profile!.ReadWav(Mono);
+        var (stereo, stereoRate) = _profile!.ReadWav(Headphones);
         Assert.Equal((44100, 48000), (monoRate, stereoRate));
         // A sine of peak p has an RMS of p / sqrt(2): 0.25 at half volume, 0.5 at full.
         Assert.InRange(Rms(mono, monoRate, 0.4, 1.0), 0.16, 0.19);
@@ -49,17 +48,18 @@ public sealed class AudioEngineTests : IDisposable
     [Fact]
     public async Task Output_mute_and_master_mute_give_silence()
     {
-        Assert.True(await _engine.AddOutputAsync(Mono));
-        Assert.True(await _engine.AddOutputAsync(Headphones));
-        _engine.SetOutputMute(Mono, true);
-        Assert.True(await _engine.StartCaptureAsync());
+        var engine = Start();
+        Assert.True(await engine.AddOutputAsync(Mono));
+        Assert.True(await engine.AddOutputAsync(Headphones));
+        engine.SetOutputMute(Mono, true);
+        Assert.True(await engine.StartCaptureAsync());
         await Task.Delay(700);
-        _engine.SetMasterMute(true);
+        engine.SetMasterMute(true);
         await Task.Delay(700);
-        await _engine.StopAsync();
+        await engine.StopAsync();
 
-        var (mono, monoRate) = _profile.ReadWav(Mono);
-        var (stereo, stereoRate) = _profile.ReadWav(Headphones);
+        var (mono, monoRate) = _profile!.ReadWav(Mono);
+        var (stereo, stereoRate) = _profile!.ReadWav(Headphones);
         Assert.Equal(0, Rms(mono, monoRate, 0, 1.3), 3);
         Assert.InRange(Rms(stereo, stereoRate, 0.3, 0.6), 0.3, 0.4);
         Assert.Equal(0, Rms(stereo, stereoRate, 1.0, 1.3), 3);
@@ -68,32 +68,34 @@ public sealed class AudioEngineTests : IDisposable
     [Fact]
     public async Task Latency_compensation_delays_the_output_by_that_much()
     {
-        Assert.True(await _engine.StartCaptureAsync());
-        Assert.True(await _engine.AddOutputAsync(Mono));
-        Assert.True(await _engine.AddOutputAsync(Headphones, latencyCompensationMs: 300));
+        var engine = Start();
+        Assert.True(await engine.StartCaptureAsync());
+        Assert.True(await engine.AddOutputAsync(Mono));
+        Assert.True(await engine.AddOutputAsync(Headphones, latencyCompensationMs: 300));
         await Task.Delay(800);
-        await _engine.StopAsync();
+        await engine.StopAsync();
 
-        var (mono, monoRate) = _profile.ReadWav(Mono);
-        var (stereo, stereoRate) = _profile.ReadWav(Headphones);
+        var (mono, monoRate) = _profile!.ReadWav(Mono);
+        var (stereo, stereoRate) = _profile!.ReadWav(Headphones);
         Assert.InRange(Onset(stereo, stereoRate) - Onset(mono, monoRate), 0.25, 0.35);
     }
 
     [Fact]
     public async Task Pause_stops_delivery_and_resume_brings_it_back()
     {
-        Assert.True(await _engine.StartCaptureAsync());
-        Assert.True(await _engine.AddOutputAsync(Headphones));
+        var engine = Start();
+        Assert.True(await engine.StartCaptureAsync());
+        Assert.True(await engine.AddOutputAsync(Headphones));
         await Task.Delay(500);
-        await _engine.PauseAsync();
-        var enqueued = _engine.GetDiagnostics().Outputs[0].ChunksEnqueued;
+        await engine.PauseAsync();
+        var enqueued = engine.GetDiagnostics().Outputs[0].ChunksEnqueued;
         await Task.Delay(500);
-        Assert.Equal(enqueued, _engine.GetDiagnostics().Outputs[0].ChunksEnqueued);
-        await _engine.ResumeAsync();
+        Assert.Equal(enqueued, engine.GetDiagnostics().Outputs[0].ChunksEnqueued);
+        await engine.ResumeAsync();
         await Task.Delay(600);
-        await _engine.StopAsync();
+        await engine.StopAsync();
 
-        var (samples, rate) = _profile.ReadWav(Headphones);
+        var (samples, rate) = _profile!.ReadWav(Headphones);
         Assert.InRange(Rms(samples, rate, 0.25, 0.45), 0.3, 0.4);
         Assert.Equal(0, Rms(samples, rate, 0.6, 0.95), 3);
         Assert.InRange(Rms(samples, rate, 1.3, 1.55), 0.3, 0.4);
@@ -102,31 +104,32 @@ public sealed class AudioEngineTests : IDisposable
     [Fact]
     public async Task Refuses_the_capture_endpoint_and_an_output_whose_endpoint_is_gone()
     {
-        _profile.WriteEndpoints(PcEndpoint, HeadphonesEndpoint(state: "Unplugged"));
-        await WaitUntil(() => _devices.GetDevice(Headphones)?.IsConnected == false);
-        Assert.True(await _engine.StartCaptureAsync());
+        var engine = Start();
+        _profile!.WriteEndpoints(PcEndpoint, HeadphonesEndpoint(state: "Unplugged"));
+        await WaitUntil(() => _devices!.GetDevice(Headphones)?.IsConnected == false);
+        Assert.True(await engine.StartCaptureAsync());
 
-        Assert.False(await _engine.AddOutputAsync(Pc));
-        Assert.False(await _engine.AddOutputAsync(Headphones));
+        Assert.False(await engine.AddOutputAsync(Pc));
+        Assert.False(await engine.AddOutputAsync(Headphones));
 
         var channel = new OutputChannel(Headphones, "Headphones", 1f, 0, NullLogger.Instance);
         var errors = new List<OutputErrorEventArgs>();
         channel.Error += (_, e) => errors.Add(e);
-        Assert.False(channel.Initialize(_engine.CaptureFormat!));
+        Assert.False(channel.Initialize(engine.CaptureFormat!));
         Assert.Equal(OutputDeviceState.Error, channel.State);
         Assert.Equal(Headphones, Assert.Single(errors).EndpointId);
-        Assert.Empty(_engine.GetDiagnostics().Outputs);
+        Assert.Empty(engine.GetDiagnostics().Outputs);
     }
 
     [Fact]
     public async Task An_output_whose_clock_runs_fast_is_measured_and_fed_faster()
     {
-        using var fast = new AudioEngineTests(HeadphonesEndpoint(clockPpm: 8000));
-        Assert.True(await fast._engine.StartCaptureAsync());
-        Assert.True(await fast._engine.AddOutputAsync(Headphones));
+        var engine = Start(HeadphonesEndpoint(clockPpm: 8000));
+        Assert.True(await engine.StartCaptureAsync());
+        Assert.True(await engine.AddOutputAsync(Headphones));
         await Task.Delay(2000);
 
-        var output = fast._engine.GetDiagnostics().Outputs.Single();
+        var output = engine.GetDiagnostics().Outputs.Single();
         Assert.InRange(output.PlaybackClockPpm, 6000, 10000);
         Assert.InRange(output.RateCorrectionPpm, 2000, 12000);
     }
@@ -134,25 +137,26 @@ public sealed class AudioEngineTests : IDisposable
     [Fact]
     public async Task Native_playback_on_the_capture_endpoint_is_muted_set_and_restored()
     {
+        var engine = Start();
         using (var enumerator = new MMDeviceEnumerator())
         using (var pc = enumerator.GetDevice(Pc))
             pc.AudioEndpointVolume.MasterVolumeLevelScalar = 0.7f;
-        Assert.True(await _engine.StartCaptureAsync());
-        Assert.True(await _engine.AddOutputAsync(Headphones));
+        Assert.True(await engine.StartCaptureAsync());
+        Assert.True(await engine.AddOutputAsync(Headphones));
 
-        Assert.True(_engine.SetNativeCaptureEndpointPlayback(false));
+        Assert.True(engine.SetNativeCaptureEndpointPlayback(false));
         Assert.Equal((0.7f, true), PcVolume());
         await Task.Delay(700);
-        var (heard, rate) = _profile.ReadWav(Headphones);
+        var (heard, rate) = _profile!.ReadWav(Headphones);
         Assert.InRange(Rms(heard, rate, 0.3, 0.6), 0.3, 0.4);
 
-        Assert.True(_engine.SetNativeCaptureEndpointPlayback(true));
-        _engine.SetOutputVolume(Pc, 0.8f);
-        _engine.SetMasterVolume(0.5f);
+        Assert.True(engine.SetNativeCaptureEndpointPlayback(true));
+        engine.SetOutputVolume(Pc, 0.8f);
+        engine.SetMasterVolume(0.5f);
         Assert.Equal(0.4f, PcVolume().Volume, 4);
         Assert.False(PcVolume().Muted);
 
-        await _engine.StopAsync();
+        await engine.StopAsync();
         Assert.Equal((0.7f, false), PcVolume());
     }
 
@@ -171,8 +175,8 @@ public sealed class AudioEngineTests : IDisposable
 
     public void Dispose()
     {
-        _engine.Dispose();
-        _devices.Dispose();
-        _profile.Dispose();
+        _engine?.Dispose();
+        _devices?.Dispose();
+        _profile?.Dispose();
     }
 }
