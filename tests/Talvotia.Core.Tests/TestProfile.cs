@@ -59,7 +59,7 @@ internal sealed class TestProfile : IDisposable
 
     public static double Rms(float[] samples, int rate, double fromSeconds, double toSeconds)
     {
-        var window = samples.Skip((int)(fromSeconds * rate)).Take((int)((toSeconds - fromSeconds) * rate)).ToArray();
+        var window = Window(samples, rate, fromSeconds, toSeconds);
         return Math.Sqrt(window.Sum(s => (double)s * s) / Math.Max(1, window.Length));
     }
 
@@ -70,10 +70,13 @@ internal sealed class TestProfile : IDisposable
 
     public static double Frequency(float[] samples, int rate, double fromSeconds, double toSeconds)
     {
-        var window = samples.Skip((int)(fromSeconds * rate)).Take((int)((toSeconds - fromSeconds) * rate)).ToArray();
+        var window = Window(samples, rate, fromSeconds, toSeconds);
         var rising = Enumerable.Range(1, window.Length - 1).Count(i => window[i - 1] < 0 && window[i] >= 0);
         return rising / (toSeconds - fromSeconds);
     }
+
+    private static float[] Window(float[] samples, int rate, double fromSeconds, double toSeconds)
+        => samples.Skip((int)(fromSeconds * rate)).Take((int)((toSeconds - fromSeconds) * rate)).ToArray();
 
     public void Dispose()
     {
