@@ -32,10 +32,11 @@ internal sealed class TestProfile : IDisposable
     /// Bluetooth headphones.
     /// </summary>
     public static TestProfile WithOutputs(object? headphones = null)
-        => new(PcEndpoint, new { id = Mono, name = "USB Speaker", sampleRate = 44100, channels = 1, formFactor = 1, enumeratorName = "USB" },
-            headphones ?? HeadphonesEndpoint());
+        => new(PcEndpoint, MonoEndpoint, headphones ?? HeadphonesEndpoint());
 
     public static object PcEndpoint => new { id = Pc, name = "Speakers", @default = true, formFactor = 1, enumeratorName = "HDAUDIO", source = new { toneHz = 440, level = 0.5 } };
+
+    public static object MonoEndpoint => new { id = Mono, name = "USB Speaker", sampleRate = 44100, channels = 1, formFactor = 1, enumeratorName = "USB" };
 
     public static object HeadphonesEndpoint(string state = "Active", double clockPpm = 0)
         => new { id = Headphones, name = "Headphones", formFactor = 3, enumeratorName = "BTHENUM", state, clockPpm };
