@@ -41,7 +41,6 @@ internal sealed class OutputChannel : IDisposable
 
     private readonly ILogger _logger;
     private readonly BoundedAudioQueue<QueuedChunk> _queue = new(QueueMaxChunks, QueueMaxBytes, chunk => chunk.ByteCount);
-    private readonly PacketSequenceEvidence _sequence = new();
     private readonly StreamingSampleRateConverter _converter = new();
     private readonly AutoResetEvent _chunkReady = new(false);
     private AudioFormat _captureFormat = new();
@@ -175,12 +174,11 @@ internal sealed class OutputChannel : IDisposable
     /// </summary>
     public void EnqueueAudio(byte[] frame, int byteCount, float masterVolume, bool masterMute, long captureTick)
     {
-        if (!_queue.TryEnqueue(new QueuedChunk(frame, byteCount, masterVolume, masterMute, captureTick, Stopwatch.GetTimestamp())))
+        if (!_queue.TryEnqueue(new QueuedChunk(frame, byteCount, masterVolume, masterMute, Stopwatch.GetTimestamp())))
         {
             Interlocked.Increment(ref Stats.BufferGlitches);
             return;
         }
-        _sequence.Accept(captureTick);
         Interlocked.Increment(ref _chunksEnqueued);
         _chunkReady.Set();
     }
@@ -266,7 +264,6 @@ internal sealed class OutputChannel : IDisposable
             _provider.AddSamples(_bytes, 0, released);
             _framesWritten += released / format.BlockAlign;
         }
-        _sequence.Write(chunk.Tick);
         Interlocked.Increment(ref _chunksWritten);
         TrackLevel(format);
     }
@@ -369,7 +366,7 @@ internal sealed class OutputChannel : IDisposable
         _chunkReady.Dispose();
     }
 
-    private sealed record QueuedChunk(byte[] Frame, int ByteCount, float MasterVolume, bool MasterMute, long Tick, long EnqueuedTicks);
+    private sealed record QueuedChunk(byte[] Frame, int ByteCount, float MasterVolume, bool MasterMute, long EnqueuedTicks);
 }
 
 /// <summary>

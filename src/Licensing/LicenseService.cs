@@ -38,8 +38,7 @@ public sealed class LicenseService : ILicenseService
     {
         _trial = _trialStore.TryLoadExisting(DateTime.UtcNow);
         // A saved key counts only once the server has accepted it again for this device.
-        var saved = _vault.TryLoad();
-        if (saved != null && (await ActivateAsync(saved.LicenseKey)).IsValid) return;
+        if ((await RestoreLicenseAsync()).IsValid) return;
         SetState(GetTrialState());
     }
 
