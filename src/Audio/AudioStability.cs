@@ -27,7 +27,7 @@ internal sealed class StreamingSampleRateConverter
     private double _position;
     private float[] _output = Array.Empty<float>();
     private bool _initialized;
-    private int _inputRate, _outputRate, _inputChannels, _outputChannels;
+    private int _inputRate, _inputChannels, _outputChannels;
 
     public void Reset()
     {
@@ -47,11 +47,12 @@ internal sealed class StreamingSampleRateConverter
         if ((long)frames * inputChannels > input.Length) throw new ArgumentException("Incomplete interleaved frames.", nameof(input));
         outputFrames = 0;
         if (frames == 0) return _output;
-        // A format change restarts interpolation at position zero, so the carried frame is not
-        // blended across formats.
-        if (!_initialized || inputRate != _inputRate || outputRate != _outputRate || inputChannels != _inputChannels || outputChannels != _outputChannels)
+        // A change of input rate or channels restarts interpolation at position zero, so the carried
+        // frame is not blended across formats; a new output rate, such as a rate correction, keeps
+        // the carried position and only changes the step.
+        if (!_initialized || inputRate != _inputRate || inputChannels != _inputChannels || outputChannels != _outputChannels)
         {
-            _position = 0; _inputRate = inputRate; _outputRate = outputRate; _inputChannels = inputChannels; _outputChannels = outputChannels;
+            _position = 0; _inputRate = inputRate; _inputChannels = inputChannels; _outputChannels = outputChannels;
             if (_previous.Length != outputChannels) _previous = new float[outputChannels];
             _initialized = true;
         }
