@@ -51,7 +51,7 @@ public class AudioClient : IDisposable
         }
     }
 
-    public long StreamLatency => ReferenceTimePerSecond * PeriodMilliseconds / 1000;
+    public long StreamLatency => ReferenceTimePerSecond * _endpoint.LatencyMs / 1000;
 
     private int PeriodFrames => _endpoint.SampleRate * PeriodMilliseconds / 1000;
 

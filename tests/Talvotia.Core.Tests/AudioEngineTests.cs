@@ -18,9 +18,9 @@ public sealed class AudioEngineTests : IDisposable
     private WasapiDeviceManager? _devices;
     private WasapiAudioEngine? _engine;
 
-    private WasapiAudioEngine Start(object? headphones = null)
+    private WasapiAudioEngine Start(object? mono = null, object? headphones = null)
     {
-        _profile = WithOutputs(headphones);
+        _profile = WithOutputs(mono, headphones);
         _devices = new WasapiDeviceManager(NullLogger<WasapiDeviceManager>.Instance);
         return _engine = new WasapiAudioEngine(NullLogger<WasapiAudioEngine>.Instance, _devices);
     }
@@ -43,6 +43,7 @@ public sealed class AudioEngineTests : IDisposable
         Assert.InRange(Rms(stereo, stereoRate, 0.4, 1.0), 0.32, 0.38);
         Assert.InRange(Frequency(mono, monoRate, 0.4, 1.0), 435, 445);
         Assert.InRange(Frequency(stereo, stereoRate, 0.4, 1.0), 435, 445);
+        Assert.Equal(0, Seams(mono, monoRate, 0.4, 1.0));
     }
 
     [Fact]
@@ -62,13 +63,17 @@ public sealed class AudioEngineTests : IDisposable
         var (stereo, stereoRate) = _profile!.ReadWav(Headphones);
         Assert.Equal(0, Rms(mono, monoRate, 0, 1.3), 3);
         Assert.InRange(Rms(stereo, stereoRate, 0.3, 0.6), 0.3, 0.4);
-        Assert.Equal(0, Rms(stereo, stereoRate, 1.0, 1.3), 3);
+        // The tone may be heard well before StartCaptureAsync returns, so the muted stretch is read
+        // back from the end, which came 700 ms after the mute.
+        var seconds = stereo.Length / (double)stereoRate;
+        Assert.Equal(0, Rms(stereo, stereoRate, seconds - 0.45, seconds - 0.15), 3);
     }
 
     [Fact]
-    public async Task Latency_compensation_delays_the_output_by_that_much()
+    public async Task Latency_compensation_and_alignment_to_the_slowest_output_delay_an_output_by_that_much()
     {
-        var engine = Start();
+        // The mono output reports 100 ms more latency than the headphones, which wait for it.
+        var engine = Start(MonoEndpoint(latencyMs: 110));
         Assert.True(await engine.StartCaptureAsync());
         Assert.True(await engine.AddOutputAsync(Mono));
         Assert.True(await engine.AddOutputAsync(Headphones, latencyCompensationMs: 300));
@@ -77,7 +82,7 @@ public sealed class AudioEngineTests : IDisposable
 
         var (mono, monoRate) = _profile!.ReadWav(Mono);
         var (stereo, stereoRate) = _profile!.ReadWav(Headphones);
-        Assert.InRange(Onset(stereo, stereoRate) - Onset(mono, monoRate), 0.25, 0.35);
+        Assert.InRange(Onset(stereo, stereoRate) - Onset(mono, monoRate), 0.35, 0.45);
     }
 
     [Fact]
@@ -122,16 +127,21 @@ public sealed class AudioEngineTests : IDisposable
     }
 
     [Fact]
-    public async Task An_output_whose_clock_runs_fast_is_measured_and_fed_faster()
+    public async Task Outputs_whose_clocks_run_fast_and_slow_are_measured_and_fed_faster_and_slower()
     {
-        var engine = Start(HeadphonesEndpoint(clockPpm: 8000));
+        var engine = Start(MonoEndpoint(clockPpm: -4000), HeadphonesEndpoint(clockPpm: 8000));
         Assert.True(await engine.StartCaptureAsync());
+        Assert.True(await engine.AddOutputAsync(Mono));
         Assert.True(await engine.AddOutputAsync(Headphones));
         await Task.Delay(2000);
 
-        var output = engine.GetDiagnostics().Outputs.Single();
-        Assert.InRange(output.PlaybackClockPpm, 6000, 10000);
-        Assert.InRange(output.RateCorrectionPpm, 2000, 12000);
+        var outputs = engine.GetDiagnostics().Outputs;
+        var slow = outputs.Single(o => o.DeviceId == Mono);
+        var fast = outputs.Single(o => o.DeviceId == Headphones);
+        Assert.InRange(slow.PlaybackClockPpm, -6000, -2000);
+        Assert.InRange(slow.RateCorrectionPpm, -6000, -1000);
+        Assert.InRange(fast.PlaybackClockPpm, 6000, 10000);
+        Assert.InRange(fast.RateCorrectionPpm, 4000, 10000);
     }
 
     [Fact]

@@ -24,7 +24,7 @@ public sealed class DeviceManagerTests
 
         var changed = new TaskCompletionSource<DeviceChangedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         manager.DeviceChanged += (_, e) => changed.TrySetResult(e);
-        profile.WriteEndpoints(TestProfile.PcEndpoint, TestProfile.MonoEndpoint, TestProfile.HeadphonesEndpoint(state: "Unplugged"));
+        profile.WriteEndpoints(TestProfile.PcEndpoint, TestProfile.MonoEndpoint(), TestProfile.HeadphonesEndpoint(state: "Unplugged"));
 
         var change = await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal((TestProfile.Headphones, false), (change.Device.EndpointId, change.IsConnected));

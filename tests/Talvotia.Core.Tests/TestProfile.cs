@@ -31,12 +31,13 @@ internal sealed class TestProfile : IDisposable
     /// The PC playing a 440 Hz tone at half scale, a 44100 Hz mono output and 48000 Hz stereo
     /// Bluetooth headphones.
     /// </summary>
-    public static TestProfile WithOutputs(object? headphones = null)
-        => new(PcEndpoint, MonoEndpoint, headphones ?? HeadphonesEndpoint());
+    public static TestProfile WithOutputs(object? mono = null, object? headphones = null)
+        => new(PcEndpoint, mono ?? MonoEndpoint(), headphones ?? HeadphonesEndpoint());
 
     public static object PcEndpoint => new { id = Pc, name = "Speakers", @default = true, formFactor = 1, enumeratorName = "HDAUDIO", source = new { toneHz = 440, level = 0.5 } };
 
-    public static object MonoEndpoint => new { id = Mono, name = "USB Speaker", sampleRate = 44100, channels = 1, formFactor = 1, enumeratorName = "USB" };
+    public static object MonoEndpoint(double clockPpm = 0, int latencyMs = 10)
+        => new { id = Mono, name = "USB Speaker", sampleRate = 44100, channels = 1, formFactor = 1, enumeratorName = "USB", clockPpm, latencyMs };
 
     public static object HeadphonesEndpoint(string state = "Active", double clockPpm = 0)
         => new { id = Headphones, name = "Headphones", formFactor = 3, enumeratorName = "BTHENUM", state, clockPpm };
@@ -74,6 +75,18 @@ internal sealed class TestProfile : IDisposable
         var window = Window(samples, rate, fromSeconds, toSeconds);
         var rising = Enumerable.Range(1, window.Length - 1).Count(i => window[i - 1] < 0 && window[i] >= 0);
         return rising / (toSeconds - fromSeconds);
+    }
+
+    /// <summary>
+    /// The samples that leave the 440 Hz tone by more than 1 % of its peak, each compared with the
+    /// sine extrapolated from the two samples before it.
+    /// </summary>
+    public static int Seams(float[] samples, int rate, double fromSeconds, double toSeconds)
+    {
+        var window = Window(samples, rate, fromSeconds, toSeconds);
+        var twoCos = 2 * Math.Cos(2 * Math.PI * 440 / rate);
+        var limit = 0.01 * window.Max(Math.Abs);
+        return Enumerable.Range(2, window.Length - 2).Count(i => Math.Abs(window[i] - (twoCos * window[i - 1] - window[i - 2])) > limit);
     }
 
     private static float[] Window(float[] samples, int rate, double fromSeconds, double toSeconds)
