@@ -39,6 +39,7 @@ public sealed class WasapiAudioEngine : IAudioEngine
     private bool _nativeCaptureEndpointPlaybackEnabled;
     private float _defaultOutputVolume = 1f;
     private bool _masterMuted;
+    private bool _defaultOutputMuted;
     private DateTime? _startTime;
     private bool _disposed;
     private long _captureTicks;
@@ -76,6 +77,10 @@ public sealed class WasapiAudioEngine : IAudioEngine
             SetState(EngineState.Starting);
             try
             {
+                // A capture left by a failed start or a capture error is released before it is
+                // replaced.
+                _capture?.Dispose();
+                _captureMMDevice?.Dispose();
                 _captureDeviceEndpointId = _deviceManager.GetDefaultRenderEndpointId();
                 // Kept separately from the capture id because restore and the default-output
                 // volume and mute paths key on this value.
@@ -188,10 +193,11 @@ public sealed class WasapiAudioEngine : IAudioEngine
             using var endpoint = enumerator.GetDevice(_captureDeviceEndpointId);
             var endpointVolume = endpoint.AudioEndpointVolume;
             // The combined value is clamped to [0, 1]. Example: output 0.8 and master 0.5 give
-            // 0.4. A muted master gives 0, which also sets the endpoint's mute.
+            // 0.4. A muted master gives 0, which also sets the endpoint's mute, as does a muted
+            // default output.
             var value = Math.Clamp(_defaultOutputVolume * (_masterMuted ? 0f : _masterVolume), 0f, 1f);
             endpointVolume.MasterVolumeLevelScalar = value;
-            endpointVolume.Mute = value <= 0.0001f;
+            endpointVolume.Mute = _defaultOutputMuted || value <= 0.0001f;
         }
         catch (Exception ex) { _logger.LogDebug(ex, "Could not apply Talvotia volume to default endpoint"); }
     }
@@ -338,6 +344,7 @@ public sealed class WasapiAudioEngine : IAudioEngine
         {
             // The default endpoint's mute is changed only while native playback is enabled.
             if (!_nativeCaptureEndpointPlaybackEnabled) return;
+            _defaultOutputMuted = muted;
             try
             {
                 using var enumerator = new MMDeviceEnumerator();
@@ -554,7 +561,9 @@ public sealed class WasapiAudioEngine : IAudioEngine
     {
         if (_disposed) return;
         _disposed = true;
-        StopAsync();
+        // Waits for the stop, which runs on the thread pool so it does not need the caller's
+        // context, and so for any operation that holds the lock, before the lock is disposed.
+        Task.Run(StopAsync).GetAwaiter().GetResult();
         _engineLock.Dispose();
     }
 }

@@ -165,9 +165,33 @@ public sealed class AudioEngineTests : IDisposable
         engine.SetMasterVolume(0.5f);
         Assert.Equal(0.4f, PcVolume().Volume, 4);
         Assert.False(PcVolume().Muted);
+        // Muting the PC's own output holds through a change of master volume or mute.
+        engine.SetOutputMute(Pc, true);
+        engine.SetMasterVolume(0.6f);
+        engine.SetMasterMute(false);
+        Assert.True(PcVolume().Muted);
 
         await engine.StopAsync();
         Assert.Equal((0.7f, false), PcVolume());
+    }
+
+    [Fact]
+    public async Task Dispose_while_a_start_holds_the_engine_waits_for_it_and_then_stops()
+    {
+        var engine = Start();
+        var running = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        engine.StateChanged += (_, state) => { if (state == EngineState.Running) { running.Set(); release.Wait(); } };
+        var starting = Task.Run(engine.StartCaptureAsync);
+        Assert.True(running.Wait(5000));
+        var disposing = Task.Run(engine.Dispose);
+        await Task.Delay(200);
+        release.Set();
+
+        Assert.True(await starting);
+        await disposing;
+        Assert.Equal(EngineState.Idle, engine.State);
+        Assert.Null(engine.CaptureFormat);
     }
 
     private static (float Volume, bool Muted) PcVolume()
