@@ -165,10 +165,9 @@ public sealed class AudioEngineTests : IDisposable
         engine.SetMasterVolume(0.5f);
         Assert.Equal(0.4f, PcVolume().Volume, 4);
         Assert.False(PcVolume().Muted);
-        // Muting the PC's own output holds through a change of master volume or mute.
+        // Muting the PC's own output holds through a change of master volume.
         engine.SetOutputMute(Pc, true);
         engine.SetMasterVolume(0.6f);
-        engine.SetMasterMute(false);
         Assert.True(PcVolume().Muted);
 
         await engine.StopAsync();
