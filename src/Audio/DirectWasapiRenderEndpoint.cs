@@ -25,7 +25,7 @@ internal sealed class DirectWasapiRenderEndpoint : IWavePlayer, IWavePosition
     private AudioRenderClient? _renderClient;
     private EventWaitHandle? _renderEvent;
     private ManualResetEvent? _stopEvent;
-    private System.Threading.Thread? _renderThread;
+    private Thread? _renderThread;
     private IWaveProvider? _provider;
     private WaveFormat? _waveFormat;
     private int _bufferFrameCount;
@@ -230,7 +230,7 @@ internal sealed class DirectWasapiRenderEndpoint : IWavePlayer, IWavePosition
             DeadlineEvidence.ResetEpoch();
             FillHardwareBuffer(_bufferFrameCount, allowShortRead: true);
             _audioClient!.Start();
-            _renderThread = new System.Threading.Thread(RenderLoop)
+            _renderThread = new Thread(RenderLoop)
             {
                 IsBackground = true,
                 Name = $"DirectWASAPI_{_deviceName}",
@@ -265,7 +265,7 @@ internal sealed class DirectWasapiRenderEndpoint : IWavePlayer, IWavePosition
 
     public void Stop()
     {
-        System.Threading.Thread? threadToJoin;
+        Thread? threadToJoin;
         lock (_stateLock)
         {
             // Stop still proceeds when the state is Stopped but a render thread is alive, so a
@@ -344,7 +344,7 @@ internal sealed class DirectWasapiRenderEndpoint : IWavePlayer, IWavePosition
                         // Padding is clamped so a bogus reading can never request more than the
                         // free space or a negative amount.
                         var available = BufferFrameCount - Math.Clamp(
-                            (int)paddingFrames,
+                            paddingFrames,
                             0,
                             BufferFrameCount);
                         if (available > 0)
@@ -356,8 +356,7 @@ internal sealed class DirectWasapiRenderEndpoint : IWavePlayer, IWavePosition
                             catch { }
                         }
                     }
-                },
-                25);
+                });
         }
         catch (Exception ex)
         {
@@ -515,7 +514,7 @@ internal sealed class DirectWasapiRenderEndpoint : IWavePlayer, IWavePosition
         try
         {
             var clock = client.AudioClockClient;
-            if (clock.GetPosition(out var devicePos, out var qpc))
+            if (clock.GetPosition(out var devicePos, out _))
             {
                 var frequency = clock.Frequency;
                 if (frequency > 0)
