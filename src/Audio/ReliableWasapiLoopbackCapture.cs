@@ -15,7 +15,8 @@ internal sealed class ReliableWasapiLoopbackCapture : IDisposable
     private readonly EventWaitHandle _frameEvent;
     private readonly int _bufferMilliseconds;
     private WasapiCapturePacketSource? _packetSource;
-    private readonly int _bytesPerFrame; private readonly CapturePositionTracker _positionTracker = new();
+    private readonly int _bytesPerFrame;
+    private readonly CapturePositionTracker _positionTracker = new();
     private readonly object _stateLock = new();
     private Thread? _captureThread;
     private volatile CaptureState _captureState;
