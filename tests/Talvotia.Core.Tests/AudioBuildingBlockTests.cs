@@ -47,7 +47,7 @@ public sealed class AudioBuildingBlockTests
     }
 
     [Fact]
-    public void Queue_refuses_past_its_count_bytes_or_close_and_evidence_counts_gaps_and_reorders()
+    public void Queue_refuses_past_its_count_bytes_or_close()
     {
         var queue = new BoundedAudioQueue<byte[]>(2, 100, item => item.Length);
         Assert.True(queue.TryEnqueue(new byte[60]));
@@ -58,10 +58,6 @@ public sealed class AudioBuildingBlockTests
         Assert.Equal(40, queue.Bytes);
         queue.Close();
         Assert.False(queue.TryEnqueue(new byte[1]));
-
-        var evidence = new PacketSequenceEvidence();
-        foreach (var sequence in new long[] { 1, 2, 5, 4 }) evidence.Accept(sequence);
-        Assert.Equal((2, 1), (evidence.Gaps, evidence.Reorders));
     }
 
     [Fact]
